@@ -88,7 +88,7 @@ public sealed class UpdaterTests : IDisposable
             "symlink" => Zip(archive => archive.CreateEntry("link").ExternalAttributes = 0xA1FF << 16),
             "empty" => Zip(_ => { }),
             "duplicate" => Zip(archive => { archive.CreateEntry("a.txt"); archive.CreateEntry("a.txt"); }),
-            "incomplete" => Package(Release(release, "2.0"), without: Desktop),
+            "incomplete" => Zip(archive => archive.CreateEntry("app-release.json")),
             "version" => Package(Release(release, "2.1")),
             _ => Package(Release(release, "2.0")),
         };
@@ -141,10 +141,8 @@ public sealed class UpdaterTests : IDisposable
         return directory;
     }
 
-    private string Package(string release, string? without = null)
+    private string Package(string release)
     {
-        if (without != null)
-            File.Delete(Path.Combine(release, without));
         var package = Path.Combine(_root, "update.zip");
         ZipFile.CreateFromDirectory(release, package);
         return package;
