@@ -150,12 +150,14 @@ internal static class Program
             Directory.CreateDirectory(backupDirectory);
 
             var installationChanged = false;
+            var installationBackedUp = false;
             try
             {
                 // The flag is set before the first move, so a failure partway through moving files
                 // to the backup still triggers the restore below.
                 installationChanged = true;
                 MoveCurrentInstallationToBackup(target, backupDirectory);
+                installationBackedUp = true;
                 MoveDirectoryContents(stagingDirectory, target);
             }
             catch
@@ -163,9 +165,12 @@ internal static class Program
                 if (installationChanged)
                 {
                     Log("Installing the new release failed; restoring the previous installation.");
-                    // Clears whatever part of the new release reached the target so that moving
-                    // the backup back in cannot collide with existing names.
-                    RemoveManagedInstallationFiles(target);
+                    // Once the whole installation is in the backup, clears whatever part of the new
+                    // release reached the target so that moving the backup back in cannot collide
+                    // with existing names. Before that, the target still holds the files not yet
+                    // backed up, and only the moved part comes back.
+                    if (installationBackedUp)
+                        RemoveManagedInstallationFiles(target);
                     MoveDirectoryContents(backupDirectory, target);
                 }
                 throw;

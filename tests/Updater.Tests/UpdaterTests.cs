@@ -22,16 +22,23 @@ public sealed class UpdaterTests : IDisposable
     private readonly string _target;
     private readonly string _backups;
     private readonly string _log;
+    private readonly string _otherVolumeBackups;
 
     public UpdaterTests()
     {
         _target = Path.Combine(_root, "app");
         _backups = Path.Combine(_root, "backups");
         _log = Path.Combine(_root, "update.log");
+        _otherVolumeBackups = Path.Combine("/dev/shm", Path.GetFileName(_root));
         Release(_target, "1.0", ("bin/old.dll", "old library"), ("unins000.exe", "uninstaller"), ("WG2Bot.Launcher.ready", "ready"));
     }
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        Directory.Delete(_root, recursive: true);
+        if (Directory.Exists(_otherVolumeBackups))
+            Directory.Delete(_otherVolumeBackups, recursive: true);
+    }
 
     [Fact]
     public void InstallsUpdate()
@@ -112,13 +119,17 @@ public sealed class UpdaterTests : IDisposable
             Assert.Matches("Update failed: .*" + Regex.Escape(reason), File.ReadAllText(_log));
     }
 
-    [Fact]
-    public void RestoresPreviousInstallationWhenMovingReleaseInFails()
+    // Moving the release in fails on its uninstaller, which collides with the one that stays.
+    // Moving the installation into a backup on another volume fails partway, on the bin folder.
+    [Theory]
+    [InlineData("release")]
+    [InlineData("backup")]
+    public void RestoresPreviousInstallationWhenMovingFails(string step)
     {
         var package = Package(Release(Path.Combine(_root, "release"), "2.0", ("unins000.exe", "new uninstaller")));
         var before = Snapshot();
 
-        var (code, _) = Run(package);
+        var (code, _) = step == "backup" ? Run(package, "--backup-root", _otherVolumeBackups) : Run(package);
 
         Assert.Equal(1, code);
         Assert.Equal(before, Snapshot());
