@@ -244,8 +244,8 @@ internal static class Program
         if (!marker.RootElement.TryGetProperty("version", out var versionElement))
             throw new InvalidOperationException("The update package has no version marker.");
 
-        // A JSON null or non-string version becomes empty, which fails parsing below. A non-string
-        // value makes GetString throw instead.
+        // A JSON null version becomes empty, which fails parsing below. A non-string value makes
+        // GetString throw instead.
         var actualVersion = versionElement.GetString()?.Trim() ?? string.Empty;
         if (!Version.TryParse(actualVersion, out var parsedActual) ||
             !Version.TryParse(expectedVersion, out var parsedExpected) ||
